@@ -1,0 +1,136 @@
+using System;
+using Xunit;
+
+namespace SeltaNo.Monitoring.Tests
+{
+    /// <summary>
+    /// DataContainer's state is static, so every test uses its own user and all stay in this one class.
+    /// </summary>
+    public class DataContainerTests
+    {
+        #region Monitoring
+        [Fact]
+        public void MonitoringIsSharedAndOneStopEndsIt()
+        {
+            DataContainer first = new DataContainer();
+            DataContainer second = new DataContainer();
+
+            first.StartMonitoring("j1");
+            first.StartMonitoring("j1");
+            Assert.True(second.IsBeingMonitored("j1"));
+
+            second.StopMonitoring("j1");
+            Assert.False(first.IsBeingMonitored("j1"));
+
+            first.StartMonitoring("");
+            first.StartMonitoring(null);
+            Assert.False(first.IsBeingMonitored(""));
+            Assert.False(first.IsBeingMonitored(null));
+        }
+
+        [Fact]
+        public void StoreIsSharedUntilMonitoringRestarts()
+        {
+            DataContainer first = new DataContainer();
+            DataContainer second = new DataContainer();
+            Assert.Null(first.Get("j2"));
+            Assert.Null(first[""]);
+
+            first.StartMonitoring("j2");
+            UserMonitorData store = first.Get("j2");
+            Assert.NotNull(store);
+            Assert.Same(store, second["j2"]);
+            Assert.Same(store, first.Get("j2"));
+
+            store.AppendEvents("old");
+            first.StopMonitoring("j2");
+            Assert.Null(first.Get("j2"));
+
+            first.StartMonitoring("j2");
+            UserMonitorData renewed = first.Get("j2");
+            Assert.NotSame(store, renewed);
+            renewed.AppendEvents("new");
+            Assert.Equal("new", renewed.GetData("1"));
+        }
+        #endregion
+
+        #region Pages and events
+        private static UserMonitorData Monitor(string user)
+        {
+            DataContainer container = new DataContainer();
+            container.StartMonitoring(user);
+            return container.Get(user);
+        }
+
+        [Fact]
+        public void PageIsPublishedOnlyWhenComplete()
+        {
+            UserMonitorData data = Monitor("j3");
+            data.AppendHtml("ignored");
+            Assert.False(data.IsDataAvailable("1"));
+
+            data.PreparePage();
+            data.AppendHtml("<p>");
+            data.AppendHtml("text</p>");
+            Assert.Equal("0", data.LatestHtmlIndex);
+            data.CompletePage();
+            Assert.Equal("1", data.LatestHtmlIndex);
+
+            data.PreparePage();
+            Assert.Equal("1", data.LatestHtmlIndex);
+            Assert.Equal("<p>text</p>", data.GetData("1"));
+        }
+
+        [Fact]
+        public void PreparePageRemovesEntriesOlderThanAMinute()
+        {
+            UserMonitorData data = Monitor("j3-expiry");
+            data.AppendEvents("a");
+            data.AppendEvents("b");
+            data.AppendEvents("c");
+            data._EventData[1]._RegisterDate = DateTime.Now.AddMinutes(-2);
+            data._EventData[2]._RegisterDate = DateTime.Now.AddMinutes(-2);
+
+            data.PreparePage();
+            Assert.False(data.IsDataAvailable("1"));
+            Assert.False(data.IsDataAvailable("2"));
+            Assert.Equal("c", data.GetData("3"));
+            Assert.True(data.IsHtml("4"));
+
+            data._EventData[3]._RegisterDate = DateTime.Now.AddMinutes(-2);
+            data.PreparePage();
+            Assert.False(data.IsDataAvailable("3"));
+            Assert.True(data.IsDataAvailable("4"));
+        }
+
+        [Fact]
+        public void EventsTakeTheNextIndexes()
+        {
+            UserMonitorData data = Monitor("j4");
+            data.PreparePage();
+            data.AppendEvents("click");
+            data.AppendEvents("key");
+
+            Assert.False(data.IsHtml("2"));
+            Assert.Equal("click", data.GetData("2"));
+            Assert.Equal("key", data.GetData("3"));
+        }
+
+        [Fact]
+        public void OnlyUsedIndexesAreAvailable()
+        {
+            UserMonitorData data = Monitor("j5");
+            Assert.False(data.IsDataAvailable("1"));
+            data.PreparePage();
+            data.AppendHtml("page");
+            data.AppendEvents("event");
+
+            Assert.True(data.IsDataAvailable("1"));
+            Assert.True(data.IsHtml("1"));
+            Assert.Equal("page", data.GetData("1"));
+            Assert.True(data.IsDataAvailable("2"));
+            Assert.False(data.IsDataAvailable("3"));
+        }
+        #endregion
+    }
+}
