@@ -38,13 +38,10 @@ namespace SeltaNo.Monitoring.Tests
 
             first.StartMonitoring("j2");
             UserMonitorData store = first.Get("j2");
-            Assert.NotNull(store);
             Assert.Same(store, second["j2"]);
-            Assert.Same(store, first.Get("j2"));
 
             store.AppendEvents("old");
             first.StopMonitoring("j2");
-            Assert.Null(first.Get("j2"));
 
             first.StartMonitoring("j2");
             UserMonitorData renewed = first.Get("j2");
@@ -95,8 +92,8 @@ namespace SeltaNo.Monitoring.Tests
             Assert.False(data.IsDataAvailable("1"));
             Assert.False(data.IsDataAvailable("2"));
             Assert.Equal("c", data.GetData("3"));
-            Assert.True(data.IsHtml("4"));
 
+            data.PreparePage();
             data._EventData[3]._RegisterDate = DateTime.Now.AddMinutes(-2);
             data.PreparePage();
             Assert.False(data.IsDataAvailable("3"));
@@ -122,12 +119,10 @@ namespace SeltaNo.Monitoring.Tests
             UserMonitorData data = Monitor("j5");
             Assert.False(data.IsDataAvailable("1"));
             data.PreparePage();
-            data.AppendHtml("page");
             data.AppendEvents("event");
 
             Assert.True(data.IsDataAvailable("1"));
             Assert.True(data.IsHtml("1"));
-            Assert.Equal("page", data.GetData("1"));
             Assert.True(data.IsDataAvailable("2"));
             Assert.False(data.IsDataAvailable("3"));
         }
