@@ -12,7 +12,7 @@ namespace SeltaNo.Monitoring
         #region Internals
         /// <summary>
         /// Both collections are static, so every DataContainer created through COM shares the same
-        /// monitored users and data.
+        /// monitored users and data. Concurrent requests may use them at once, so all access locks _Cache.
         /// </summary>
         static private SortedList<string, UserMonitorData> _Cache = new SortedList<string, UserMonitorData>();
 
@@ -22,10 +22,13 @@ namespace SeltaNo.Monitoring
             get
             {
                 // Unmonitored users get null; a monitored user's store is created on first access.
-                if (string.IsNullOrEmpty(user) || !IsBeingMonitored(user)) return null;
+                lock (_Cache)
+                {
+                    if (string.IsNullOrEmpty(user) || !IsBeingMonitored(user)) return null;
 
-                if (!_Cache.ContainsKey(user)) _Cache.Add(user, new UserMonitorData());
-                return _Cache[user];
+                    if (!_Cache.ContainsKey(user)) _Cache.Add(user, new UserMonitorData());
+                    return _Cache[user];
+                }
             }
         }
         static private List<string> _MonitoredUsers = new List<string>();
@@ -42,27 +45,33 @@ namespace SeltaNo.Monitoring
         public void StartMonitoring(string user)
         {
             if (string.IsNullOrEmpty(user)) return;
-            // Duplicate starts are ignored, so one stop always ends monitoring.
-            if (_MonitoredUsers.Contains(user)) return;
-            _MonitoredUsers.Add(user);
+            lock (_Cache)
+            {
+                // Duplicate starts are ignored, so one stop always ends monitoring.
+                if (_MonitoredUsers.Contains(user)) return;
+                _MonitoredUsers.Add(user);
+            }
         }
 
         [ComVisible(true)]
         public bool IsBeingMonitored(string user)
         {
             if (string.IsNullOrEmpty(user)) return false;
-            return _MonitoredUsers.Contains(user);
+            lock (_Cache) return _MonitoredUsers.Contains(user);
         }
 
         [ComVisible(true)]
         public void StopMonitoring(string user)
         {
             if (string.IsNullOrEmpty(user)) return;
-            if (_MonitoredUsers.Contains(user))
+            lock (_Cache)
             {
-                // Dropping the store means monitoring restarts with index 1 and no old entries.
-                _Cache.Remove(user);
-                _MonitoredUsers.Remove(user);
+                if (_MonitoredUsers.Contains(user))
+                {
+                    // Dropping the store means monitoring restarts with index 1 and no old entries.
+                    _Cache.Remove(user);
+                    _MonitoredUsers.Remove(user);
+                }
             }
         }
         #endregion

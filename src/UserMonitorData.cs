@@ -11,7 +11,8 @@ namespace SeltaNo.Monitoring
         #region Internals
         /// <summary>
         /// Indexes start at 1 and rise by one, so live keys run contiguously above
-        /// _LastDeletedEventIndex.
+        /// _LastDeletedEventIndex. The store is shared by concurrent requests, so entries are used under
+        /// a lock on _EventData.
         /// </summary>
         internal long _IndexProvider = 0;
         internal long _LatestHtmlIndex = 0;
@@ -36,18 +37,21 @@ namespace SeltaNo.Monitoring
         [ComVisible(true)]
         public void PreparePage()
         {
-            long lastOutdated;
-            if ((lastOutdated = LastOutdatedEventIndex) > 0)
+            lock (_EventData)
             {
-                // Removing the already-deleted start index is a no-op. E.g. keys 1..5 with 3
-                // outdated leaves 4..5.
-                for (long i = _LastDeletedEventIndex; i <= lastOutdated; i += 1) _EventData.Remove(i);
-                _LastDeletedEventIndex = lastOutdated;
-            }
+                long lastOutdated;
+                if ((lastOutdated = LastOutdatedEventIndex) > 0)
+                {
+                    // Removing the already-deleted start index is a no-op. E.g. keys 1..5 with 3
+                    // outdated leaves 4..5.
+                    for (long i = _LastDeletedEventIndex; i <= lastOutdated; i += 1) _EventData.Remove(i);
+                    _LastDeletedEventIndex = lastOutdated;
+                }
 
-            _IndexProvider += 1;
-            _EventData.Add(_IndexProvider, new MonitorData(true));
-            _TemporaryHtmlIndex = _IndexProvider;
+                _IndexProvider += 1;
+                _EventData.Add(_IndexProvider, new MonitorData(true));
+                _TemporaryHtmlIndex = _IndexProvider;
+            }
         }
 
         [ComVisible(true)]
@@ -55,7 +59,7 @@ namespace SeltaNo.Monitoring
         {
             // Ignored until PreparePage has opened a page.
             if (_TemporaryHtmlIndex == 0) return;
-            _EventData[_TemporaryHtmlIndex]._Data += html;
+            lock (_EventData) _EventData[_TemporaryHtmlIndex]._Data += html;
         }
 
         [ComVisible(true)]
@@ -74,26 +78,29 @@ namespace SeltaNo.Monitoring
         [ComVisible(true)]
         public void AppendEvents(string eventData)
         {
-            _IndexProvider += 1;
-            _EventData.Add(_IndexProvider, new MonitorData(false) { _Data = eventData });
+            lock (_EventData)
+            {
+                _IndexProvider += 1;
+                _EventData.Add(_IndexProvider, new MonitorData(false) { _Data = eventData });
+            }
         }
 
         [ComVisible(true)]
         public bool IsHtml(string dataIndex)
         {
-            return _EventData[Convert.ToInt64(dataIndex)]._IsHtml;
+            lock (_EventData) return _EventData[Convert.ToInt64(dataIndex)]._IsHtml;
         }
 
         [ComVisible(true)]
         public string GetData(string dataIndex)
         {
-            return _EventData[Convert.ToInt64(dataIndex)]._Data;
+            lock (_EventData) return _EventData[Convert.ToInt64(dataIndex)]._Data;
         }
 
         [ComVisible(true)]
         public bool IsDataAvailable(string dataIndex)
         {
-            return _EventData.ContainsKey(Convert.ToInt64(dataIndex));
+            lock (_EventData) return _EventData.ContainsKey(Convert.ToInt64(dataIndex));
         }
         #endregion
     }

@@ -1,4 +1,6 @@
 using System;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace SeltaNo.Monitoring.Tests
@@ -8,6 +10,16 @@ namespace SeltaNo.Monitoring.Tests
     /// </summary>
     public class DataContainerTests
     {
+        /// <summary>
+        /// Runs the action for the even numbers below count on one thread and for the odd ones on another.
+        /// </summary>
+        private static void Concurrently(int count, Action<int> action)
+        {
+            Barrier start = new Barrier(2);
+            Action<int> run = first => { start.SignalAndWait(); for (int i = first; i < count; i += 2) action(i); };
+            Task.WaitAll(Task.Factory.StartNew(() => run(0), TaskCreationOptions.LongRunning), Task.Factory.StartNew(() => run(1), TaskCreationOptions.LongRunning));
+        }
+
         #region Monitoring
         [Fact]
         public void MonitoringIsSharedAndOneStopEndsIt()
@@ -48,6 +60,11 @@ namespace SeltaNo.Monitoring.Tests
             Assert.NotSame(store, renewed);
             renewed.AppendEvents("new");
             Assert.Equal("new", renewed.GetData("1"));
+
+            // Concurrent requests start and reach users through separate instances.
+            UserMonitorData[] stores = new UserMonitorData[10000];
+            Concurrently(stores.Length, i => { first.StartMonitoring("j2-" + i); Assert.NotNull(stores[i] = new DataContainer()["j2-" + i]); });
+            for (int i = 0; i < stores.Length; i += 1) Assert.Same(stores[i], second.Get("j2-" + i));
         }
         #endregion
 
@@ -111,6 +128,10 @@ namespace SeltaNo.Monitoring.Tests
             Assert.False(data.IsHtml("2"));
             Assert.Equal("click", data.GetData("2"));
             Assert.Equal("key", data.GetData("3"));
+
+            // Concurrent requests append to the same store.
+            Concurrently(200000, i => data.AppendEvents("event"));
+            for (int i = 4; i <= 200003; i += 1) Assert.Equal("event", data.GetData(i.ToString()));
         }
 
         [Fact]
